@@ -10,7 +10,7 @@ using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
-using MessageBox.Avalonia;
+using MsBox.Avalonia;
 using Avalonia.Controls;
 using Avalonia.Common;
 
@@ -25,6 +25,7 @@ namespace Avalonia.Common
 
         public static string AssociatedSerialNumber = "";
         public static string AssociatedLicenseKey = "";
+        public static string InternetCheckHostNameOrAddress = "8.8.8.8";        // This is the Google DNS IP Address
 
         // ================================================================
         // CreateClient
@@ -112,7 +113,7 @@ namespace Avalonia.Common
             try
             {
                 Ping pingSender = new();
-                string strHostNameOrAddress = "8.8.8.8";        // This is the Google DNS IP Address
+                string strHostNameOrAddress = InternetCheckHostNameOrAddress;
 
                 // Create a buffer of 32 bytes of data to be transmitted.
                 byte[] buffer = new byte[32];
@@ -380,14 +381,14 @@ namespace Avalonia.Common
                                 string strMyBoxMessage = string.Format("ERROR: File:{0}, Line{1}, Message: {2}",
                                                             S3Utils.__FILE__(), S3Utils.__LINE__(), "Poorly formatted or invalid license key.");
                 
-                                var mbox = MessageBoxManager.GetMessageBoxStandardWindow(
+                                var mbox = MessageBoxManager.GetMessageBoxStandard(
                                    title: "LICENSING ERROR",
                                    text: strMyBoxMessage,
-                                   @enum: MessageBox.Avalonia.Enums.ButtonEnum.Ok,
-                                   icon: MessageBox.Avalonia.Enums.Icon.None,
-                                   WindowStartupLocation.CenterScreen);
+                                   @enum: MsBox.Avalonia.Enums.ButtonEnum.Ok,
+                                   icon: MsBox.Avalonia.Enums.Icon.None,
+                                   windowStartupLocation: WindowStartupLocation.CenterScreen);
                 
-               await mbox.ShowDialog(null);
+               await mbox.ShowWindowAsync();
 
                                 return false;
                             }
@@ -401,14 +402,14 @@ namespace Avalonia.Common
                                 string strMyBoxMessage = string.Format("ERROR: File:{0}, Line{1}, Message: {2}",
                                                             S3Utils.__FILE__(), S3Utils.__LINE__(), "Poorly formatted or invalid license key.");
                                 
-                                var mbox = MessageBoxManager.GetMessageBoxStandardWindow(
+                                var mbox = MessageBoxManager.GetMessageBoxStandard(
                                    title: "LICENSING ERROR",
                                    text: strMyBoxMessage,
-                                   @enum: MessageBox.Avalonia.Enums.ButtonEnum.Ok,
-                                   icon: MessageBox.Avalonia.Enums.Icon.None,
-                                   WindowStartupLocation.CenterScreen);
+                                   @enum: MsBox.Avalonia.Enums.ButtonEnum.Ok,
+                                   icon: MsBox.Avalonia.Enums.Icon.None,
+                                   windowStartupLocation: WindowStartupLocation.CenterScreen);
                 
-               await mbox.ShowDialog(null);
+               await mbox.ShowWindowAsync();
 
                                 return false;
                             }
@@ -419,14 +420,14 @@ namespace Avalonia.Common
                                 string strMyBoxMessage = string.Format("ERROR: File:{0}, Line{1}, Message: {2}",
                                                             S3Utils.__FILE__(), S3Utils.__LINE__(), "Poorly formatted or invalid serial number.");
                                 
-                                var mbox = MessageBoxManager.GetMessageBoxStandardWindow(
+                                var mbox = MessageBoxManager.GetMessageBoxStandard(
                                    title: "LICENSING ERROR",
                                    text: strMyBoxMessage,
-                                   @enum: MessageBox.Avalonia.Enums.ButtonEnum.Ok,
-                                   icon: MessageBox.Avalonia.Enums.Icon.None,
-                                   WindowStartupLocation.CenterScreen);
+                                   @enum: MsBox.Avalonia.Enums.ButtonEnum.Ok,
+                                   icon: MsBox.Avalonia.Enums.Icon.None,
+                                   windowStartupLocation: WindowStartupLocation.CenterScreen);
                 
-               await mbox.ShowDialog(null);
+               await mbox.ShowWindowAsync();
 
                                 return false;
                             }
@@ -439,14 +440,14 @@ namespace Avalonia.Common
                                 string strMyBoxMessage = string.Format("ERROR: File:{0}, Line{1}, Message: {2}",
                                                             S3Utils.__FILE__(), S3Utils.__LINE__(), "Poorly formatted or invalid license key.");
                                 
-                                var mbox = MessageBoxManager.GetMessageBoxStandardWindow(
+                                var mbox = MessageBoxManager.GetMessageBoxStandard(
                                    title: "LICENSING ERROR",
                                    text: strMyBoxMessage,
-                                   @enum: MessageBox.Avalonia.Enums.ButtonEnum.Ok,
-                                   icon: MessageBox.Avalonia.Enums.Icon.None,
-                                   WindowStartupLocation.CenterScreen);
+                                   @enum: MsBox.Avalonia.Enums.ButtonEnum.Ok,
+                                   icon: MsBox.Avalonia.Enums.Icon.None,
+                                   windowStartupLocation: WindowStartupLocation.CenterScreen);
                 
-               await mbox.ShowDialog(null);
+               await mbox.ShowWindowAsync();
 
                                 return false;
                             }
@@ -456,14 +457,14 @@ namespace Avalonia.Common
                                 string strMyBoxMessage = string.Format("ERROR: File:{0}, Line{1}, Message: {2}",
                                                             S3Utils.__FILE__(), S3Utils.__LINE__(), "Poorly formatted or invalid serial number.");
                                 
-                                var mbox = MessageBoxManager.GetMessageBoxStandardWindow(
+                                var mbox = MessageBoxManager.GetMessageBoxStandard(
                                    title: "LICENSING ERROR",
                                    text: strMyBoxMessage,
-                                   @enum: MessageBox.Avalonia.Enums.ButtonEnum.Ok,
-                                   icon: MessageBox.Avalonia.Enums.Icon.None,
-                                   WindowStartupLocation.CenterScreen);
+                                   @enum: MsBox.Avalonia.Enums.ButtonEnum.Ok,
+                                   icon: MsBox.Avalonia.Enums.Icon.None,
+                                   windowStartupLocation: WindowStartupLocation.CenterScreen);
                 
-               await mbox.ShowDialog(null);
+               await mbox.ShowWindowAsync();
 
                                 return false;
                             }
@@ -478,14 +479,14 @@ namespace Avalonia.Common
                                 string strMyBoxMessage = string.Format("ERROR: File:{0}, Line{1}, Message: {2}",
                                                             S3Utils.__FILE__(), S3Utils.__LINE__(), "Poorly formatted or invalid license key.");
                                 
-                                var mbox = MessageBoxManager.GetMessageBoxStandardWindow(
+                                var mbox = MessageBoxManager.GetMessageBoxStandard(
                                    title: "LICENSING ERROR",
                                    text: strMyBoxMessage,
-                                   @enum: MessageBox.Avalonia.Enums.ButtonEnum.Ok,
-                                   icon: MessageBox.Avalonia.Enums.Icon.None,
-                                   WindowStartupLocation.CenterScreen);
+                                   @enum: MsBox.Avalonia.Enums.ButtonEnum.Ok,
+                                   icon: MsBox.Avalonia.Enums.Icon.None,
+                                   windowStartupLocation: WindowStartupLocation.CenterScreen);
                 
-               await mbox.ShowDialog(null);
+               await mbox.ShowWindowAsync();
 
                                 return false;
                             }
@@ -496,14 +497,14 @@ namespace Avalonia.Common
                                 string strMyBoxMessage = string.Format("ERROR: File:{0}, Line{1}, Message: {2}",
                                                             S3Utils.__FILE__(), S3Utils.__LINE__(), "Poorly formatted or invalid serial number.");
                                 
-                                var mbox = MessageBoxManager.GetMessageBoxStandardWindow(
+                                var mbox = MessageBoxManager.GetMessageBoxStandard(
                                    title: "LICENSING ERROR",
                                    text: strMyBoxMessage,
-                                   @enum: MessageBox.Avalonia.Enums.ButtonEnum.Ok,
-                                   icon: MessageBox.Avalonia.Enums.Icon.None,
-                                   WindowStartupLocation.CenterScreen);
+                                   @enum: MsBox.Avalonia.Enums.ButtonEnum.Ok,
+                                   icon: MsBox.Avalonia.Enums.Icon.None,
+                                   windowStartupLocation: WindowStartupLocation.CenterScreen);
                 
-               await mbox.ShowDialog(null);
+               await mbox.ShowWindowAsync();
 
                                 return false;
                             }

@@ -75,7 +75,7 @@ namespace Avalonia.Common
 			string strCurrentPath = AppDomain.CurrentDomain.BaseDirectory;
 
 			bool bIsWindows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
-			bool bIsMac = RuntimeInformation.IsOSPlatform(OSPlatform.OSX);
+			bool bIsMac = RuntimeInformation.IsOSPlatform(OSPlatform.OSX) || RuntimeInformation.IsOSPlatform(OSPlatform.Linux);
 			try
 			{
 				string strPattern = string.Format("scan-{0}-{1}-*.csv", CurrentStartFreqMHz, CurrentStopFreqMHz);

@@ -1,13 +1,21 @@
 using System;
 using System.IO;
-using MessageBox.Avalonia;
-using MessageBox.Avalonia.Enums;
+using System.Runtime.InteropServices;
+using MsBox.Avalonia;
+using MsBox.Avalonia.Enums;
 using Avalonia;
 using Avalonia.Platform;
 
 
 namespace Avalonia.Common
     {
+    // The operating systems that the licence and scan-data paths are composed for
+    public enum OperatingSystemType
+        {
+        WinNT,
+        OSX
+        }
+
     public class PersistedLicenseKey
         {
         public static string LicenseKeyFolder = "";
@@ -115,12 +123,14 @@ namespace Avalonia.Common
 
         private static OperatingSystemType? GetOperatingSystemType()
             {
-            IRuntimePlatform? platForm = AvaloniaLocator.Current.GetService<IRuntimePlatform>();
-            if (platForm != null)
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                 {
-                IRuntimePlatform platform = platForm;
-                OperatingSystemType ostype = platform.GetRuntimeInfo().OperatingSystem;
-                return ostype;
+                return OperatingSystemType.WinNT;
+                }
+            // Linux takes the macOS branch: both use '/' and LocalApplicationData
+            else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX) || RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
+                {
+                return OperatingSystemType.OSX;
                 }
             else
                 {
@@ -192,9 +202,9 @@ namespace Avalonia.Common
 
                 strMsg = string.Format("ERROR: File:{0}, Line{1}, Message: {2}", S3Utils.__FILE__(@"C:\svn_09JUL09\Nuts.Avalonia\Avalonia.Common\Local\PersistedLicenseKey.cs"), S3Utils.__LINE__(188), E.Message);
 
-                MessageBox.Avalonia.MessageBoxManager
-                    .GetMessageBoxStandardWindow("PERSIST ERROR", strMsg, ButtonEnum.Ok, Icon.None, Avalonia.Controls.WindowStartupLocation.CenterScreen)
-                    .ShowDialog(null);
+                MsBox.Avalonia.MessageBoxManager
+                    .GetMessageBoxStandard("PERSIST ERROR", strMsg, ButtonEnum.Ok, Icon.None, windowStartupLocation: Avalonia.Controls.WindowStartupLocation.CenterScreen)
+                    .ShowWindowAsync();
 
                 bRetVal = false;
                 }
@@ -253,9 +263,9 @@ namespace Avalonia.Common
 
                 strMsg = string.Format("ERROR: File:{0}, Line{1}, Message: {2}", S3Utils.__FILE__(@"C:\svn_09JUL09\Nuts.Avalonia\Avalonia.Common\Local\PersistedLicenseKey.cs"), S3Utils.__LINE__(252), E.Message);
 
-                MessageBox.Avalonia.MessageBoxManager
-                    .GetMessageBoxStandardWindow("PERSIST ERROR", strMsg, ButtonEnum.Ok, Icon.None, Avalonia.Controls.WindowStartupLocation.CenterScreen)
-                    .ShowDialog(null);
+                MsBox.Avalonia.MessageBoxManager
+                    .GetMessageBoxStandard("PERSIST ERROR", strMsg, ButtonEnum.Ok, Icon.None, windowStartupLocation: Avalonia.Controls.WindowStartupLocation.CenterScreen)
+                    .ShowWindowAsync();
 
                 bRetVal = false;
                 }
@@ -288,9 +298,9 @@ namespace Avalonia.Common
                 {
                 string strMsg = string.Format("ERROR: File:{0}, Line{1}, Message: {2}", S3Utils.__FILE__(@"C:\svn_09JUL09\Nuts.Avalonia\Avalonia.Common\Local\PersistedLicenseKey.cs"), S3Utils.__LINE__(292), E.Message);
 
-                MessageBox.Avalonia.MessageBoxManager
-                    .GetMessageBoxStandardWindow("PERSIST ERROR", strMsg, ButtonEnum.Ok, Icon.None, Avalonia.Controls.WindowStartupLocation.CenterScreen)
-                    .ShowDialog(null);
+                MsBox.Avalonia.MessageBoxManager
+                    .GetMessageBoxStandard("PERSIST ERROR", strMsg, ButtonEnum.Ok, Icon.None, windowStartupLocation: Avalonia.Controls.WindowStartupLocation.CenterScreen)
+                    .ShowWindowAsync();
 
                 bRetVal = false;
                 }
