@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -148,12 +150,20 @@ namespace Avalonia.Common.Tests
             Assert.Equal(120, MyRtlSdr.TraceAmplitudesDBM.Count);
         }
 
+        // The first name IsParentRunning looks for, read from its source so the name stands in src/ alone.
+        private static string ParentProcessName([CallerFilePath] string strTestFile = "")
+        {
+            string strSource = File.ReadAllText(Path.Combine(Path.GetDirectoryName(strTestFile)!, "..", "..", "src", "RtlSdrUtils.cs"));
+            string strMethod = strSource.Substring(strSource.IndexOf("bool IsParentRunning()"));
+            return Regex.Match(strMethod, @"Contains\(""([^""]+)""\)").Groups[1].Value;
+        }
+
         [Fact]
         public void ProcessChecks_And_RunRtlScanner()
         {
             Assert.False(MyRtlSdr.IsParentRunning());
             Assert.False(MyRtlSdr.IsRtlPowerRunning());
-            using (Process parent = StartNamedSleep("AirSleuth"), rtlPower = StartNamedSleep("rtl_power"))
+            using (Process parent = StartNamedSleep(ParentProcessName()), rtlPower = StartNamedSleep("rtl_power"))
             {
                 Assert.True(MyRtlSdr.IsParentRunning());
                 Assert.True(MyRtlSdr.IsRtlPowerRunning());
