@@ -49,6 +49,7 @@ namespace Avalonia.Common
    m_strSaltValue = strSaltValue;
    m_hashmd5 = new MD5CryptoServiceProvider();                                // Byte Arrays...
    m_pwdhash = m_hashmd5.ComputeHash(Encoding.ASCII.GetBytes(m_strPassPhrase));  // ComputeHash - returns byte array  
+   m_hashmd5.Dispose();
    m_hashmd5 = null;
    m_des     = new TripleDESCryptoServiceProvider();
    m_des.Key = m_pwdhash;
@@ -75,7 +76,7 @@ namespace Avalonia.Common
    foreach (char letter in values)
    { // Get the integral value of the character.
     string strInt  = Convert.ToString(Convert.ToInt32(letter),2);
-    string strHexa = Convert.ToString(Convert.ToInt32(letter),16);
+    string strHexa = Convert.ToString(Convert.ToInt32(letter),16).PadLeft(2, '0');
 
     MyBinarystr  = MyBinarystr + strInt+strSpace;
     Hexadecimal  = Hexadecimal + strHexa+strSpace;

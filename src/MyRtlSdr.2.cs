@@ -23,7 +23,7 @@ namespace Avalonia.Common
 
 					if (!IsReady_AcquireNewScanData)
 					{
-						string strMessage = string.Format("SLEEP: ThreadProc_RtlPower: Elapsed Time: {0} seconds", ts.Seconds);
+						string strMessage = string.Format("SLEEP: ThreadProc_RtlPower: Elapsed Time: {0} seconds", (int)ts.TotalSeconds);
 						continue;
 
 					}
@@ -50,6 +50,8 @@ namespace Avalonia.Common
 			{
 				string strMessage = string.Format("*** ERROR: MyRtlSdr::ThreadProc_RtlPower: File:{0}, Line{1}: {2}",
 															__FILE__(), __LINE__(), e.Message.ToString());
+				Logger.Append(strMessage);
+				IsError_RtlPower = true;
 				return;
 			}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Net.Http;
@@ -23,7 +24,7 @@ namespace Avalonia.Common
 
 					if (!IsReady_AcquireNewScanData)
 					{
-						string strMessage = string.Format("SLEEP: ThreadProc_ScanAndParse: Elapsed Time: {0} seconds", ts.Seconds);
+						string strMessage = string.Format("SLEEP: ThreadProc_ScanAndParse: Elapsed Time: {0} seconds", (int)ts.TotalSeconds);
 						continue;
 					}
 
@@ -47,11 +48,11 @@ namespace Avalonia.Common
 					int nAmps = TraceAmplitudesDBM.Count;
 					if (bResult && nFreqs > 100 && nAmps > 100)
 					{
-						string strMessage = string.Format("PARSE:SUCCESS: ThreadProc_ParseScanData: Elapsed Time: {0} seconds, ScanFile: {1}", ts.Seconds, strScanFile);
+						string strMessage = string.Format("PARSE:SUCCESS: ThreadProc_ParseScanData: Elapsed Time: {0} seconds, ScanFile: {1}", (int)ts.TotalSeconds, strScanFile);
 					}
 					else
 					{
-						string strMessage = string.Format("PARSE:FAILED: ThreadProc_ParseScanData: Elapsed Time: {0} seconds, ScanFile: {1}", ts.Seconds, strScanFile);
+						string strMessage = string.Format("PARSE:FAILED: ThreadProc_ParseScanData: Elapsed Time: {0} seconds, ScanFile: {1}", (int)ts.TotalSeconds, strScanFile);
 
 						IsError_ParseScanData = true;
 						return;
@@ -70,6 +71,7 @@ namespace Avalonia.Common
 			{
 				string strMessage = string.Format("*** ERROR: MyRtlSdr::ThreadProc_ScanAndParse: File:{0}, Line{1}: {2}",
 															__FILE__(), __LINE__(), e.Message.ToString());
+				Logger.Append(strMessage);
 				return;
 			}
 
@@ -84,8 +86,11 @@ namespace Avalonia.Common
 				{
 					_FrequenciesHz.Clear();
 					_AmplitudesDB.Clear();
-					TraceFrequenciesMHz.Clear();
-					TraceAmplitudesDBM.Clear();
+					lock (_traceLock)
+					{
+						TraceFrequenciesMHz.Clear();
+						TraceAmplitudesDBM.Clear();
+					}
 
 					string line;
 
@@ -110,10 +115,10 @@ namespace Avalonia.Common
 							double StepHz = 0.0;
 							double NSamples = 0.0;
 
-							bool bMinHz = Double.TryParse(strMinHz, out MinHz);
-							bool bMaxHz = Double.TryParse(strMaxHz, out MaxHz);
-							bool bStepHz = Double.TryParse(strStepHz, out StepHz);
-							bool bNSamples = Double.TryParse(strNSamples, out NSamples);
+							bool bMinHz = Double.TryParse(strMinHz, CultureInfo.InvariantCulture, out MinHz);
+							bool bMaxHz = Double.TryParse(strMaxHz, CultureInfo.InvariantCulture, out MaxHz);
+							bool bStepHz = Double.TryParse(strStepHz, CultureInfo.InvariantCulture, out StepHz);
+							bool bNSamples = Double.TryParse(strNSamples, CultureInfo.InvariantCulture, out NSamples);
 
 							// Save Amplitudes (dB)
 							//
@@ -129,7 +134,7 @@ namespace Avalonia.Common
 							{
 								double Hz = MinHz + (idx * StepHz);
 								double Amp = -999.0;
-								bool bAmp = Double.TryParse(tokens[i], out Amp);
+								bool bAmp = Double.TryParse(tokens[i], CultureInfo.InvariantCulture, out Amp);
 
 								if (!bMinHz)
 									throw new System.Exception("ParseRtlPowerOutputAsync: invalid MinHz");

@@ -35,11 +35,11 @@ namespace Avalonia.Common
 						int nAmps = TraceAmplitudesDBM.Count;
 						if (bResult && nFreqs > 100 && nAmps > 100)
 						{
-							string strMessage = string.Format("PARSE:SUCCESS: ThreadProc_ParseScanData: Elapsed Time: {0} seconds, ScanFile: {1}", ts.Seconds, strScanFile);
+							string strMessage = string.Format("PARSE:SUCCESS: ThreadProc_ParseScanData: Elapsed Time: {0} seconds, ScanFile: {1}", (int)ts.TotalSeconds, strScanFile);
 						}
 						else
 						{
-							string strMessage = string.Format("PARSE:FAILED: ThreadProc_ParseScanData: Elapsed Time: {0} seconds, ScanFile: {1}", ts.Seconds, strScanFile);
+							string strMessage = string.Format("PARSE:FAILED: ThreadProc_ParseScanData: Elapsed Time: {0} seconds, ScanFile: {1}", (int)ts.TotalSeconds, strScanFile);
 							
 							Thread.Sleep(1000);
 							continue;
@@ -51,7 +51,7 @@ namespace Avalonia.Common
 					}
 					else
 					{
-						string strMessage = string.Format("SLEEP: ThreadProc_ParseScanData: Elapsed Time: {0} seconds", ts.Seconds);
+						string strMessage = string.Format("SLEEP: ThreadProc_ParseScanData: Elapsed Time: {0} seconds", (int)ts.TotalSeconds);
 						Logger.Append(strMessage);
 					}
 
@@ -62,6 +62,8 @@ namespace Avalonia.Common
 			{
 				string strMessage = string.Format("*** ERROR: MyRtlSdr::ThreadProc_ParseScanData: File:{0}, Line{1}: {2}",
 															__FILE__(), __LINE__(), e.Message.ToString());
+				Logger.Append(strMessage);
+				IsError_ParseScanData = true;
 				return;
 			}
 

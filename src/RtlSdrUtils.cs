@@ -227,7 +227,7 @@ namespace Avalonia.Common
 						CreateNoWindow = true,
 						WindowStyle = ProcessWindowStyle.Hidden
 					};
-					Process p = Process.Start(startInfo);
+					using Process p = Process.Start(startInfo);
 					if (p != null)
 					{
 						string stderr = p.StandardError.ReadToEnd();
@@ -281,6 +281,9 @@ namespace Avalonia.Common
 						WindowStyle = ProcessWindowStyle.Hidden
 					};
 					Process p = Process.Start(startInfo);
+					// Drain the redirected output, so the scanner never blocks on a full pipe.
+					p.BeginOutputReadLine();
+					p.BeginErrorReadLine();
 				}
 
 				bResult = true;
@@ -354,7 +357,7 @@ namespace Avalonia.Common
 						WindowStyle = ProcessWindowStyle.Hidden
 					};
 
-					Process process = Process.Start(startInfo);
+					using Process process = Process.Start(startInfo);
 					if (process != null)
 					{
 						string stderr = process.StandardError.ReadToEnd();
@@ -367,7 +370,7 @@ namespace Avalonia.Common
 							bResult = true;
 
 							TimeSpan ts = DateTime.Now - dt1;
-							Logger.Append(string.Format("Elapsed Time: {0} seconds", ts.Seconds));
+							Logger.Append(string.Format("Elapsed Time: {0} seconds", (int)ts.TotalSeconds));
 						}
 						else
 						{

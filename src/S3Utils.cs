@@ -214,6 +214,13 @@ namespace Avalonia.Common
                 // while // loop through each line
                 file.Close();
 
+                // Fewer usable lines than requested: nothing is taken and the shared list stays as it is.
+                if (ListNextBaseCodes.Count < iCount_LicenseKeys)
+                {
+                    ListNextBaseCodes.Clear();
+                    return false;
+                }
+
                 // iCounter counts taken and kept lines together, so subtracting the request leaves
                 // the number of kept lines.
                 Count_RemainingBaseCodes = iCounter - iCount_LicenseKeys;
@@ -304,6 +311,9 @@ namespace Avalonia.Common
                     }
                 } // while // loop through each line
                 file.Close();
+                // No usable line: no code is taken and the shared list stays as it is.
+                if (iCounter == 0)
+                    return false;
                 // Example: four usable lines put the first into NextBaseCode and leave iCounter at
                 // 4, which gives 3 remaining.
                 Count_RemainingBaseCodes = iCounter - 1; // excludes the countable value

@@ -35,6 +35,7 @@ namespace Avalonia.Common.Tests
             CRijndael rij = new(Encryptor.PassPhrase, Encryptor.SaltValue);
             Assert.Equal("41 62 3f ", rij.AsciiToHexadecimal("Ab?"));
             Assert.Equal("Ab?", rij.HexadecimalToAscii("41 62 3f "));
+            Assert.Equal("A\tb", rij.HexadecimalToAscii(rij.AsciiToHexadecimal("A\tb")));
             Assert.Equal("A219D1A64ECF", rij.RemoveExtraneousCharacters("A219 d1a6-4ECF"));
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -94,6 +95,23 @@ namespace Avalonia.Common.Tests
             Assert.Equal(new[] { 1.0, 1.000002, 1.000004, 1.000004 }, MyRtlSdr.TraceFrequenciesMHz.Select(d => Math.Round(d, 6)));
             Assert.Equal(new[] { -98.0, -100.0, -98.5, -99.5 }, MyRtlSdr.TraceAmplitudesDBM);
 
+            // A host under a comma-decimal locale reads rtl_power's points the same.
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            Assert.True(MyRtlSdr.ParseRtlPowerOutputAsync(strFile));
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+            Assert.Equal(new[] { -98.0, -100.0, -98.5, -99.5 }, MyRtlSdr.TraceAmplitudesDBM);
+
+            // A reader holding the trace lock sees the old traces until it lets go.
+            Thread parse = new(() => MyRtlSdr.ParseRtlPowerOutputAsync(strFile));
+            lock (MyRtlSdr._traceLock)
+            {
+                parse.Start();
+                Thread.Sleep(500);
+                Assert.Equal(4, MyRtlSdr.TraceFrequenciesMHz.Count);
+            }
+            Assert.True(parse.Join(30000));
+            Assert.Equal(4, MyRtlSdr.TraceAmplitudesDBM.Count);
+
             File.WriteAllText(strFile, "2026-12-18, 10:00:00, 1000000, 1000004, 2, 8, -10.5, noise\n");
             Assert.False(MyRtlSdr.ParseRtlPowerOutputAsync(strFile));
             File.WriteAllText(strFile, "2026-12-18, 10:00:00, 1MHz, 1000004, 2, 8, -10.5\n");
@@ -170,6 +188,23 @@ namespace Avalonia.Common.Tests
                 parent.Kill();
                 rtlPower.Kill();
             }
+
+            // A scanner that writes more than a pipe holds still runs on to its end.
+            string strFolder = Directory.CreateTempSubdirectory().FullName;
+            string strDone = Path.Combine(strFolder, "done");
+            File.WriteAllText(Path.Combine(strFolder, "RtlScanner.exe"), "#!/bin/sh\nyes | head -c 300000\nyes | head -c 300000 >&2\ntouch \"$1\"\n");
+            File.SetUnixFileMode(Path.Combine(strFolder, "RtlScanner.exe"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            string strPath = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", strFolder + ":" + strPath);
+            try
+            {
+                Assert.True(MyRtlSdr.RunRtlScanner(strDone));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", strPath);
+            }
+            Assert.True(WaitFor(() => File.Exists(strDone)));
 
             MyRtlSdr.RtlScannerCreateSettingsFile("-f 400M:403M:25K");
             Assert.True(MyRtlSdr.RunRtlScanner("-f 400M:403M:25K"));

@@ -160,6 +160,14 @@ namespace Avalonia.Common.Tests
             Assert.Equal(1, S3Utils.Count_RemainingBaseCodes);
             Assert.Equal("CODE000005\n", await Read("base-codes-test.txt"));
             Assert.False(File.Exists(S3Utils.LocalFullPathnameBasecodes));
+
+            // Fewer usable lines than asked for, then none: nothing is taken.
+            Assert.False(await S3Utils.GetNextBaseCode_BatchVersion(PRODUCTION, 2));
+            Assert.Empty(S3Utils.ListNextBaseCodes);
+            Assert.Equal("CODE000005\n", await Read("base-codes-test.txt"));
+            await Put("base-codes-test.txt", "abc\n\n");
+            Assert.False(await S3Utils.GetNextBaseCode(PRODUCTION));
+            Assert.Equal("abc\n\n", await Read("base-codes-test.txt"));
         }
     }
 }
