@@ -99,7 +99,6 @@ namespace Avalonia.Common
 			{
 				foreach (Process process in Process.GetProcesses())
 				{
-					var n = process.ProcessName;
 					if (process.ProcessName.Contains("AirSleuth") ||
 							process.ProcessName.Contains("IntermodAnalyzer"))
 					{
@@ -123,7 +122,6 @@ namespace Avalonia.Common
 			{
 				foreach (Process process in Process.GetProcesses())
 				{
-					var n = process.ProcessName;
 					if (process.ProcessName.Contains("rtl_power"))
 						return true;
 				}
@@ -144,7 +142,6 @@ namespace Avalonia.Common
 			{
 				foreach (Process process in Process.GetProcesses())
 				{
-					var n = process.ProcessName;
 					if (process.ProcessName.Contains("RtlScanner"))
 						return true;
 				}
@@ -206,7 +203,6 @@ namespace Avalonia.Common
 		{
 			bool bResult = false;
 
-			bool bIsWindows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
 			bool bIsMac = RuntimeInformation.IsOSPlatform(OSPlatform.OSX);
 
 			string strAppName = "rtl_power.exe";
@@ -261,7 +257,6 @@ namespace Avalonia.Common
 			
 			try
 			{
-				bool bIsWindows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
 				bool bIsMac = RuntimeInformation.IsOSPlatform(OSPlatform.OSX);
 
 				string strAppName = "RtlScanner.exe";
@@ -338,7 +333,6 @@ namespace Avalonia.Common
 
 			try
 			{
-				bool bIsWindows = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
 				bool bIsMac = RuntimeInformation.IsOSPlatform(OSPlatform.OSX);
 
 				string strAppName = "rtl_power.exe";
