@@ -176,12 +176,12 @@ namespace Avalonia.Common
             string contents = "";
             try
             {
-                string strFilename_Data = string.Format("{0}.{1}.DATA.csv", Licensor.AssociatedLicenseKey, Licensor.AssociatedSerialNumber);
+                string strRemoteFilename_Data = string.Format("{0}.{1}.DATA.csv", Licensor.AssociatedLicenseKey, Licensor.AssociatedSerialNumber);
                 var myAwsClient = new Licensor.MyAwsClient(eWhichAccount);
                 Amazon.S3.Model.GetObjectRequest request = new Amazon.S3.Model.GetObjectRequest()
                 {
                     BucketName = myAwsClient.awsS3BucketName,
-                    Key = strLicenseFolder + "/" + strFilename_Data
+                    Key = strLicenseFolder + "/" + strRemoteFilename_Data
                 };
 
                 using (Amazon.S3.Model.GetObjectResponse response = await myAwsClient.awsS3Client.GetObjectAsync(request))
